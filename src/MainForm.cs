@@ -94,7 +94,7 @@ internal sealed class MainForm : Form
     }
 
     /// Tasarım tuvali çalışma alanına sığar, en çok DPI ölçeğine kadar büyür;
-    /// oran hep 16:9. ortala=false DPI değişiminde kullanılır.
+    /// oran hep 16:9.
     private void Boyutlandir(bool ortala = false)
     {
         // Only the normal window is sized; in other states the size is left as it is.
@@ -102,7 +102,8 @@ internal sealed class MainForm : Form
         {
             return;
         }
-        var dpi = DeviceDpi / 96d;
+        using var ekranDc = Graphics.FromHwnd(nint.Zero);
+        var dpi = ekranDc.DpiX / 96d;
         // Before the handle exists the window's monitor is unknown, so the primary screen is used.
         var ekran = IsHandleCreated
             ? Screen.FromControl(this)
@@ -120,12 +121,6 @@ internal sealed class MainForm : Form
         {
             Location = new Point(alan.X + (alan.Width - Width) / 2, alan.Y + (alan.Height - Height) / 2);
         }
-    }
-
-    protected override void OnDpiChanged(DpiChangedEventArgs e)
-    {
-        base.OnDpiChanged(e);
-        Boyutlandir(false);
     }
 
     protected override CreateParams CreateParams
