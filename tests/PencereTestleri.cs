@@ -95,8 +95,9 @@ public class PencereTestleri : IDisposable
     }
 
     [Fact]
-    public void Pencere_IptalYarimBirakirHataGostermez()
+    public void Pencere_OtokurKurmayaBaslar_IptalYarimBirakirHataGostermez()
     {
+        _o.Degiskenler["DALROVO_OTOKUR"] = "1";
         var istendi = new ManualResetEventSlim();
         _o.Sunucu.Ozel = c =>
         {
@@ -111,7 +112,7 @@ public class PencereTestleri : IDisposable
         };
         Ac();
         Bekle("durum", Durum("kurulu-degil"));
-        Gonder("{\"cmd\":\"kur\"}");
+        Bekle("durum", Durum("kuruluyor"));
         Assert.True(istendi.Wait(60_000));
         Gonder("{\"cmd\":\"iptal\"}");
         Bekle("durum", Durum("yarim"), 15);
