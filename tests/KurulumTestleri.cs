@@ -14,6 +14,16 @@ public class KurulumTestleri : IDisposable
 
     string Kur => Path.Combine(_o.Cikti, "kur");
 
+    /// <summary>Sunulan p0001.bin'in bir baytını çevirir; yeni baytları döner.</summary>
+    byte[] ParcayiBoz()
+    {
+        var parca = Path.Combine(Kur, "p0001.bin");
+        var bayt = File.ReadAllBytes(parca);
+        bayt[10] ^= 0xFF;
+        File.WriteAllBytes(parca, bayt);
+        return bayt;
+    }
+
     [Fact]
     public void Paketle_ParcalariManifestiVeImzayiYazar_AnahtarsizImzalamaz()
     {
@@ -96,10 +106,7 @@ public class KurulumTestleri : IDisposable
     public void Kur_OzetiTutmayanParcayiSorguylaBirKezDahaIsterSonraGenel()
     {
         _o.Paketle();
-        var parca = Path.Combine(Kur, "p0001.bin");
-        var bayt = File.ReadAllBytes(parca);
-        bayt[10] ^= 0xFF;
-        File.WriteAllBytes(parca, bayt);
+        ParcayiBoz();
 
         var (kod, cikti) = _o.Calistir("--kur");
 
@@ -116,10 +123,7 @@ public class KurulumTestleri : IDisposable
     {
         // Özeti ve imzası yeni baytlara göre yapılmış, ama içeriği kurcalanmış parça: AES-GCM etiketi tutmaz.
         _o.Paketle();
-        var parca = Path.Combine(Kur, "p0001.bin");
-        var bayt = File.ReadAllBytes(parca);
-        bayt[10] ^= 0xFF;
-        File.WriteAllBytes(parca, bayt);
+        var bayt = ParcayiBoz();
         var man = JsonNode.Parse(File.ReadAllText(Path.Combine(Kur, "manifest.json")))!;
         using (var sha = SHA256.Create())
             man["parcalar"]![0]!["sha256"] = BitConverter.ToString(sha.ComputeHash(bayt)).Replace("-", "");
