@@ -8,7 +8,7 @@ static class Net8Uyum
 {
     extension(Environment)
     {
-        /// <summary>Milliseconds since the process's clock started, as a 64-bit count.</summary>
+        /// <summary>Milliseconds on the system's monotonic clock, as a 64-bit count.</summary>
         public static long TickCount64 => System.Diagnostics.Stopwatch.GetTimestamp() * 1000 / System.Diagnostics.Stopwatch.Frequency;
     }
 
