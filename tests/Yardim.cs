@@ -160,12 +160,7 @@ sealed class Ortam : IDisposable
         Assert.True(kod == 0, cikti);
     }
 
-    public string Kur(string beklenen = "kur: TAMAM (tamam)")
-    {
-        var (kod, cikti) = Calistir("--kur");
-        Assert.Contains(beklenen, cikti);
-        return cikti;
-    }
+    public void Kur(string beklenen = "kur: TAMAM (tamam)") => Assert.Contains(beklenen, Calistir("--kur").cikti);
 
     public string OyunDosyasi(string goreceli) => Path.Combine(Kok, "game", goreceli);
 
