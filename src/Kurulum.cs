@@ -275,9 +275,10 @@ internal sealed partial class Kurulum
             // İmzasız manifest = olası bozuk/yarım yayın: imzasız kurulum ASLA yapılmaz.
             byte[] sigB;
             try { sigB = await Http.GetByteArrayAsync(taban + KurYol + "manifest.sig", iptal); }
-            catch { Yollar.Log("manifest.sig yok → imzasız kurulum reddedildi"); return null; }
+            catch { iptal.ThrowIfCancellationRequested(); Yollar.Log("manifest.sig yok → imzasız kurulum reddedildi"); return null; }
             // The signature is checked over the raw downloaded bytes before any JSON parsing.
-            // Every failure path returns null, which KurAsync reports as "bilgi".
+            // Every failure path returns null, which KurAsync reports as "bilgi"; a caller cancel is
+            // rethrown and ends as "iptal".
             if (!Imza.Dogrula(manB, sigB))
             {
                 Yollar.Log("manifest imzası GEÇERSİZ → reddedildi (kurcalama/rollback)");
@@ -287,6 +288,7 @@ internal sealed partial class Kurulum
         }
         catch (Exception e)
         {
+            iptal.ThrowIfCancellationRequested();
             Yollar.Log("manifest alınamadı: " + e.Message);
             return null;
         }

@@ -1,5 +1,6 @@
 using System.Diagnostics;
 using System.Drawing;
+using System.Runtime.InteropServices;
 using System.Security.Cryptography.X509Certificates;
 using System.Text.Json;
 using Microsoft.Web.WebView2.Core;
@@ -62,6 +63,29 @@ internal sealed class MainForm : Form
     private static extern nint SendMessage(nint hWnd, int msg, nint wParam, nint lParam);
     [System.Runtime.InteropServices.DllImport("dwmapi.dll")]
     private static extern int DwmSetWindowAttribute(nint hwnd, int attr, ref int value, int size);
+    [DllImport("wintrust.dll")]
+    private static extern int WinVerifyTrust(nint hwnd, ref Guid pgActionID, ref WINTRUST_DATA pWVTData);
+
+    [StructLayout(LayoutKind.Sequential, CharSet = CharSet.Unicode)]
+    private struct WINTRUST_FILE_INFO
+    {
+        public int cbStruct;
+        public string pcwszFilePath;
+        public nint hFile, pgKnownSubject;
+    }
+
+    [StructLayout(LayoutKind.Sequential)]
+    private struct WINTRUST_DATA
+    {
+        public int cbStruct;
+        public nint pPolicyCallbackData, pSIPClientData;
+        public int dwUIChoice, fdwRevocationChecks, dwUnionChoice;
+        public nint pFile;
+        public int dwStateAction;
+        public nint hWVTStateData, pwszURLReference;
+        public int dwProvFlags, dwUIContext;
+        public nint pSignatureSettings;
+    }
 
     public MainForm()
     {
@@ -170,9 +194,28 @@ internal sealed class MainForm : Form
     {
         try
         {
-            // The signer certificate must name Microsoft Corporation and chain to a trusted root.
-            // Revocation is not checked, so chain building does not depend on reaching revocation
-            // servers.
+            // The file's own Authenticode signature must verify (WinVerifyTrust), so a file altered
+            // after signing is refused. Then the signer certificate must name Microsoft Corporation
+            // and chain to a trusted root. Revocation is checked by neither, so they do not depend on
+            // reaching revocation servers.
+            var dosya = new WINTRUST_FILE_INFO { cbStruct = Marshal.SizeOf<WINTRUST_FILE_INFO>(), pcwszFilePath = yol };
+            var dosyaBellek = Marshal.AllocHGlobal(dosya.cbStruct);
+            Marshal.StructureToPtr(dosya, dosyaBellek, false);
+            try
+            {
+                // WTD_UI_NONE (2), WTD_REVOKE_NONE (0), WTD_CHOICE_FILE (1)
+                var veri = new WINTRUST_DATA { cbStruct = Marshal.SizeOf<WINTRUST_DATA>(), dwUIChoice = 2, dwUnionChoice = 1, pFile = dosyaBellek };
+                var eylem = new Guid("00AAC56B-CD44-11D0-8CC2-00C04FC295EE"); // WINTRUST_ACTION_GENERIC_VERIFY_V2
+                if (WinVerifyTrust(-1, ref eylem, ref veri) != 0)
+                {
+                    return false;
+                }
+            }
+            finally
+            {
+                Marshal.DestroyStructure<WINTRUST_FILE_INFO>(dosyaBellek);
+                Marshal.FreeHGlobal(dosyaBellek);
+            }
             using var sertifika = new X509Certificate2(X509Certificate.CreateFromSignedFile(yol));
             if (!sertifika.Subject.Contains("O=Microsoft Corporation", StringComparison.Ordinal))
             {
