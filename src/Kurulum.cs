@@ -254,10 +254,10 @@ internal sealed partial class Kurulum
     {
         if (eski is null) return;
         // Paths are compared ignoring case, so a file whose name only changed case is kept.
-        var varsaAl = new HashSet<string>(yeni.parcalar.SelectMany(p => p.dosyalar.Select(d => d.yol)), StringComparer.OrdinalIgnoreCase);
+        var yeniYollar = new HashSet<string>(yeni.parcalar.SelectMany(p => p.dosyalar.Select(d => d.yol)), StringComparer.OrdinalIgnoreCase);
         foreach (var d in eski.parcalar.SelectMany(p => p.dosyalar))
         {
-            if (varsaAl.Contains(d.yol)) continue;
+            if (yeniYollar.Contains(d.yol)) continue;
             try
             {
                 var yol = Path.Combine(Yollar.GizliKok, d.yol.Replace('/', Path.DirectorySeparatorChar));

@@ -18,11 +18,11 @@ static class Paket
         // reusing a nonce with the same key breaks GCM.
         nonce = RandomNumberGenerator.GetBytes(12);
         tag = new byte[16];   // 16 bayt GCM etiketi
-        var sifrele = new byte[acik.Length];
+        var sifreli = new byte[acik.Length];
         // The 16-byte tag size must match the one used in Coz, or decryption throws.
         using var aes = new AesGcm(Gizli.Anahtar(), 16);
-        aes.Encrypt(nonce, acik, sifrele, tag);
-        return sifrele;
+        aes.Encrypt(nonce, acik, sifreli, tag);
+        return sifreli;
     }
 
     public static byte[] Coz(byte[] veri, byte[] nonce, byte[] tag)

@@ -75,13 +75,13 @@ static class Paketle
             kova.Clear(); kovaBoy = 0;
         }
 
-        foreach (var ad in tumDosyalar)
+        foreach (var yol in tumDosyalar)
         {
             // The icon swap happens before sizing and hashing, so the manifest describes the exe
             // as it will be installed.
-            var icerik = OyunIkonu.Duzelt(File.ReadAllBytes(ad));
+            var icerik = OyunIkonu.Duzelt(File.ReadAllBytes(yol));
             // Göreceli yol '/' ayraçlı — manifest platforma göre değişmez.
-            var gor = "game/" + Path.GetRelativePath(oyunKok, ad).Replace('\\', '/');
+            var gor = "game/" + Path.GetRelativePath(oyunKok, yol).Replace('\\', '/');
             kova.Add((gor, icerik));
             kovaBoy += icerik.Length; man.toplamBoyAcik += icerik.Length;
             // A part closes once it reaches the target, so it can overshoot by up to one file's

@@ -11,12 +11,12 @@ static class SunucuDurumu
         {
             // The timestamp query and the no-cache header stop caches and proxies from serving an
             // old status.
-            using var cmd = new HttpRequestMessage(HttpMethod.Get, Adres + "?t=" + DateTimeOffset.UtcNow.ToUnixTimeSeconds());
-            cmd.Headers.CacheControl = new System.Net.Http.Headers.CacheControlHeaderValue { NoCache = true };
-            using var ci = await Http.SendAsync(cmd);
-            if (ci.StatusCode == System.Net.HttpStatusCode.NotFound) return false;  // durum dosyası yoksa bakım yok
-            if (!ci.IsSuccessStatusCode) return null;  // bilinmiyor
-            using var doc = JsonDocument.Parse(await ci.Content.ReadAsStringAsync());
+            using var istek = new HttpRequestMessage(HttpMethod.Get, Adres + "?t=" + DateTimeOffset.UtcNow.ToUnixTimeSeconds());
+            istek.Headers.CacheControl = new System.Net.Http.Headers.CacheControlHeaderValue { NoCache = true };
+            using var yanit = await Http.SendAsync(istek);
+            if (yanit.StatusCode == System.Net.HttpStatusCode.NotFound) return false;  // durum dosyası yoksa bakım yok
+            if (!yanit.IsSuccessStatusCode) return null;  // bilinmiyor
+            using var doc = JsonDocument.Parse(await yanit.Content.ReadAsStringAsync());
             // Only JSON true or false count. A string, a number or a missing "bakim" gives null,
             // meaning unknown.
             return doc.RootElement.ValueKind == JsonValueKind.Object &&

@@ -32,8 +32,8 @@ internal static class YamaNotlari
             istek.Headers.CacheControl = new CacheControlHeaderValue { NoCache = true };
             using var yanit = await Http.SendAsync(istek).ConfigureAwait(true);
             if (!yanit.IsSuccessStatusCode) return null;
-            string gerekli = await yanit.Content.ReadAsStringAsync().ConfigureAwait(true);
-            using var dok = JsonDocument.Parse(gerekli);
+            string metin = await yanit.Content.ReadAsStringAsync().ConfigureAwait(true);
+            using var dok = JsonDocument.Parse(metin);
             var kok = dok.RootElement;
             if (kok.ValueKind != JsonValueKind.Object) return null;
             // An empty "notlar" array counts as failure; on success the raw text is returned,
@@ -41,7 +41,7 @@ internal static class YamaNotlari
             if (!kok.TryGetProperty("notlar", out var arr) ||
                 arr.ValueKind != JsonValueKind.Array ||
                 arr.GetArrayLength() == 0) return null;
-            return gerekli;
+            return metin;
         }
         catch (Exception ex) when (ex is HttpRequestException or TaskCanceledException
             or OperationCanceledException or JsonException or InvalidOperationException)
