@@ -38,7 +38,7 @@ internal sealed class MainForm : Form
     /// this stays positive, whereas subtracting long.MinValue itself would wrap to a negative
     /// number and block the first check.
     /// </summary>
-    private long _bakimSon = -4611686018427387904L;
+    private long _bakimSon = long.MinValue / 2;
     private bool _notlarOkunuyor;
     private long _notSonraki;
 
@@ -400,10 +400,9 @@ internal sealed class MainForm : Form
         string? cmd = null;
         try
         {
-            var json = e.WebMessageAsJson;
             // A root that is not an object makes TryGetProperty throw, and a non-string "cmd"
             // makes GetString throw. Both are caught and logged below.
-            using var doc = JsonDocument.Parse(json!);
+            using var doc = JsonDocument.Parse(e.WebMessageAsJson!);
             // A missing "cmd" becomes "", which matches no case and is ignored.
             cmd = doc.RootElement.TryGetProperty("cmd", out var c) ? c.GetString() ?? "" : "";
             switch (cmd)
@@ -705,10 +704,9 @@ internal sealed class MainForm : Form
             OyunaBaglan(s);
             if (isik != null)
             {
-                var parlayan = isik;
                 // Not awaited. OyunHazirIzle logs its own errors and always releases the light in
                 // its finally block.
-                _ = OyunHazirIzle(s, parlayan);
+                _ = OyunHazirIzle(s, isik);
             }
             await gecis;
             if (OyunAcik())
@@ -1050,7 +1048,7 @@ internal sealed class MainForm : Form
         // -1 lets any process take the foreground, and 0xFFFF is HWND_BROADCAST, so the running
         // window can bring itself forward.
         AllowSetForegroundWindow(-1);
-        PostMessage((nint)0xFFFF, WmGoster, 0, 0);
+        PostMessage(0xFFFF, WmGoster, 0, 0);
     }
 
     protected override void WndProc(ref Message m)
