@@ -47,21 +47,21 @@ internal sealed class MainForm : Form
     private const int WM_NCLBUTTONDOWN = 0x00A1;
     private const int HTCAPTION = 2;
 
-    [System.Runtime.InteropServices.DllImport("user32.dll")]
+    [DllImport("user32.dll")]
     private static extern bool IsWindowVisible(nint h);
-    [System.Runtime.InteropServices.DllImport("user32.dll", SetLastError = true)]
+    [DllImport("user32.dll", SetLastError = true)]
     private static extern nint SendMessageTimeout(nint h, int msg, nint wParam, nint lParam, int flags, int timeout, out nint sonuc);
-    [System.Runtime.InteropServices.DllImport("user32.dll", CharSet = System.Runtime.InteropServices.CharSet.Unicode)]
+    [DllImport("user32.dll", CharSet = CharSet.Unicode)]
     private static extern int RegisterWindowMessage(string ad);
-    [System.Runtime.InteropServices.DllImport("user32.dll")]
+    [DllImport("user32.dll")]
     private static extern bool PostMessage(nint hWnd, int msg, nint wParam, nint lParam);
-    [System.Runtime.InteropServices.DllImport("user32.dll")]
+    [DllImport("user32.dll")]
     private static extern bool AllowSetForegroundWindow(int pid);
-    [System.Runtime.InteropServices.DllImport("user32.dll")]
+    [DllImport("user32.dll")]
     private static extern bool ReleaseCapture();
-    [System.Runtime.InteropServices.DllImport("user32.dll")]
+    [DllImport("user32.dll")]
     private static extern nint SendMessage(nint hWnd, int msg, nint wParam, nint lParam);
-    [System.Runtime.InteropServices.DllImport("dwmapi.dll")]
+    [DllImport("dwmapi.dll")]
     private static extern int DwmSetWindowAttribute(nint hwnd, int attr, ref int value, int size);
     [DllImport("wintrust.dll")]
     private static extern int WinVerifyTrust(nint hwnd, ref Guid pgActionID, ref WINTRUST_DATA pWVTData);
@@ -257,7 +257,7 @@ internal sealed class MainForm : Form
         try
         {
             var yol = Path.Combine(Path.GetTempPath(), "DalroVo-WebView2-Kurulum.exe");
-            using (var http = new System.Net.Http.HttpClient { Timeout = TimeSpan.FromMinutes(3) })
+            using (var http = new HttpClient { Timeout = TimeSpan.FromMinutes(3) })
             {
                 var veri = await http.GetByteArrayAsync(WebView2Kurucu);
                 await File.WriteAllBytesAsync(yol, veri);
@@ -313,9 +313,9 @@ internal sealed class MainForm : Form
         var mesaj = tr
             ? "Launcher'ın çalışması için Microsoft Edge WebView2 gerekiyor ve otomatik kurulamadı.\n\nİndirme sayfası açılsın mı? Kurduktan sonra Pirates of Barbarossa'yı yeniden aç."
             : "The launcher needs Microsoft Edge WebView2 and it couldn't be installed automatically.\n\nOpen the download page? After installing it, start Pirates of Barbarossa again.";
-        if (System.Windows.Forms.MessageBox.Show(mesaj + (string.IsNullOrEmpty(ayrinti) ? "" : "\n\n" + ayrinti),
-                "Pirates of Barbarossa", System.Windows.Forms.MessageBoxButtons.YesNo,
-                System.Windows.Forms.MessageBoxIcon.Warning) == System.Windows.Forms.DialogResult.Yes)
+        if (MessageBox.Show(mesaj + (string.IsNullOrEmpty(ayrinti) ? "" : "\n\n" + ayrinti),
+                "Pirates of Barbarossa", MessageBoxButtons.YesNo,
+                MessageBoxIcon.Warning) == DialogResult.Yes)
         {
             try
             {
